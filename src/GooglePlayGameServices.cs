@@ -8,7 +8,7 @@ using GooglePlayGames;
 using GooglePlayGames.BasicApi;
 using GooglePlayGames.BasicApi.SavedGame;
 
-using Profiles;
+using static Profiles;
 
 [RequireComponent(typeof(Config))]
 public class GooglePlayGameServices : MonoBehaviour

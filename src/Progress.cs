@@ -90,7 +90,7 @@ public class Progress : UnityEngine.MonoBehaviour
         if (profiles.Current == null)
             return;
 
-        if (state.MergeIn(googlePlay.GetGameState(profiles.Current.id)) != GameState.MergeInResult.NoChange)
+        if (state.MergeIn(googlePlay.GetGameState(profiles.Current.id)) != GameState.MergeResult.Ignore)
         {
             persistence.Save(state);
             profiles.Current.description = GetSaveDescription();

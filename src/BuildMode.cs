@@ -1,0 +1,7 @@
+public enum BuildMode
+{
+    None,
+    Detect,
+    RemovingFromMiddle,
+    DraggingElsewhere
+}

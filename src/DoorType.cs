@@ -1,0 +1,5 @@
+public enum DoorType
+{
+    Exit,
+    OuterExit
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class FinalLevel : MonoBehaviour
+{
+    public enum SecretObstacleRaiseCondition
+    {
+        None
+    }
+}

@@ -1,0 +1,5 @@
+public enum LevelIconState {
+	Locked,
+	Unlocked,
+	Completed
+}

@@ -1,0 +1,5 @@
+public enum LevelUnlockPrerequisiteLogicGate {
+	And,
+	Or,
+	Secondary
+}

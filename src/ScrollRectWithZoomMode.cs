@@ -1,0 +1,6 @@
+public enum ScrollRectWithZoomMode
+{
+	None,
+	Panning,
+	Zooming
+}

@@ -1,0 +1,8 @@
+public enum TrackType
+{
+    Straight,
+    Curved,
+    Partial,
+    Crossing,
+    Simple
+}

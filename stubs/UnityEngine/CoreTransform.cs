@@ -1,0 +1,186 @@
+// Stand-in for Unity's Transform and RectTransform: the hierarchy, local and world space, and the
+// RectTransform layout values computed from the parent's rect as Unity computes them.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public partial class Transform : Component, IEnumerable
+	{
+		internal Transform parentTransform;
+		internal readonly List<Transform> children = new List<Transform>();
+		protected Vector3 ownLocalPosition;
+		Quaternion ownLocalRotation = Quaternion.identity;
+		Vector3 ownLocalScale = Vector3.one;
+
+		public virtual Vector3 localPosition { get { return ownLocalPosition; } set { ownLocalPosition = value; } }
+		public Quaternion localRotation { get { return ownLocalRotation; } set { ownLocalRotation = value; } }
+		public Vector3 localScale { get { return ownLocalScale; } set { ownLocalScale = value; } }
+		public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
+
+		public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
+		public Transform root { get { var t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
+		public int childCount { get { return children.Count; } }
+		public Transform GetChild(int index) { return children[index]; }
+		public int GetSiblingIndex() { return parentTransform == null ? 0 : parentTransform.children.IndexOf(this); }
+		public void SetSiblingIndex(int index) { if (parentTransform == null) return; var list = parentTransform.children; list.Remove(this); list.Insert(Mathf.Clamp(index, 0, list.Count), this); }
+		public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
+		public void SetAsFirstSibling() { SetSiblingIndex(0); }
+		public IEnumerator GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
+		public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t.parentTransform) if (t == other) return true; return false; }
+
+		public Transform Find(string path)
+		{
+			var current = this;
+			foreach (var part in path.Split('/'))
+			{
+				Transform next = null;
+				foreach (var child in current.children) if (child.name == part) { next = child; break; }
+				if (next == null) return null;
+				current = next;
+			}
+			return current;
+		}
+
+		public void SetParent(Transform newParent) { SetParent(newParent, true); }
+		public void SetParent(Transform newParent, bool worldPositionStays)
+		{
+			if (newParent == parentTransform) return;
+			Vector3 position = this.position, scale = lossyScale;
+			Quaternion rotation = this.rotation;
+			bool was = gameObject.activeInHierarchy;
+			if (parentTransform == null) Engine.RootRemoved(gameObject);
+			else { gameObject.ownScene = gameObject.scene; parentTransform.children.Remove(this); }
+			parentTransform = newParent;
+			if (newParent == null) Engine.RootAdded(gameObject);
+			else newParent.children.Add(this);
+			if (worldPositionStays)
+			{
+				this.position = position;
+				this.rotation = rotation;
+				var parentScale = newParent == null ? Vector3.one : newParent.lossyScale;
+				localScale = new Vector3(Div(scale.x, parentScale.x), Div(scale.y, parentScale.y), Div(scale.z, parentScale.z));
+			}
+			Engine.ActivationChanged(gameObject, was);
+		}
+		static float Div(float a, float b) { return b == 0 ? a : a / b; }
+
+		internal void ReplaceWith(Transform other)
+		{
+			other.ownLocalPosition = ownLocalPosition;
+			other.ownLocalRotation = ownLocalRotation;
+			other.ownLocalScale = ownLocalScale;
+			other.parentTransform = parentTransform;
+			if (parentTransform != null) parentTransform.children[parentTransform.children.IndexOf(this)] = other;
+			other.children.AddRange(children);
+			foreach (var child in children) child.parentTransform = other;
+			destroyed = true;
+		}
+
+		public Vector3 position
+		{
+			get { return parentTransform == null ? localPosition : parentTransform.TransformPoint(localPosition); }
+			set { localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value); }
+		}
+		public Quaternion rotation
+		{
+			get { return parentTransform == null ? localRotation : parentTransform.rotation * localRotation; }
+			set { localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value; }
+		}
+		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
+		public Vector3 lossyScale { get { return parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale); } }
+		public Vector3 up { get { return rotation * Vector3.up; } }
+		public Vector3 right { get { return rotation * Vector3.right; } }
+		public Vector3 forward { get { return rotation * Vector3.forward; } }
+
+		public Vector3 TransformPoint(Vector3 p)
+		{
+			p = localPosition + localRotation * Vector3.Scale(localScale, p);
+			return parentTransform == null ? p : parentTransform.TransformPoint(p);
+		}
+		public Vector3 TransformVector(Vector3 v)
+		{
+			v = localRotation * Vector3.Scale(localScale, v);
+			return parentTransform == null ? v : parentTransform.TransformVector(v);
+		}
+		public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
+		public Vector3 InverseTransformPoint(Vector3 p)
+		{
+			if (parentTransform != null) p = parentTransform.InverseTransformPoint(p);
+			return Unscale(Quaternion.Inverse(localRotation) * (p - localPosition));
+		}
+		public Vector3 InverseTransformVector(Vector3 v)
+		{
+			if (parentTransform != null) v = parentTransform.InverseTransformVector(v);
+			return Unscale(Quaternion.Inverse(localRotation) * v);
+		}
+		public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
+		Vector3 Unscale(Vector3 v) { return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z)); }
+
+		public Matrix4x4 localToWorldMatrix { get { var m = Matrix4x4.TRS(localPosition, localRotation, localScale); return parentTransform == null ? m : parentTransform.localToWorldMatrix * m; } }
+		public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
+	}
+
+	public partial class RectTransform : Transform
+	{
+		public Vector2 anchorMin = new Vector2(0.5f, 0.5f);
+		public Vector2 anchorMax = new Vector2(0.5f, 0.5f);
+		public Vector2 anchoredPosition;
+		public Vector2 sizeDelta = new Vector2(100, 100);
+		public Vector2 pivot = new Vector2(0.5f, 0.5f);
+
+		Rect ParentRect { get { return parentTransform is RectTransform p ? p.rect : new Rect(0, 0, 0, 0); } }
+
+		public Rect rect
+		{
+			get
+			{
+				var size = Vector2.Scale(ParentRect.size, anchorMax - anchorMin) + sizeDelta;
+				return new Rect(-Vector2.Scale(pivot, size), size);
+			}
+		}
+
+		Vector2 AnchorReference
+		{
+			get
+			{
+				var p = ParentRect;
+				var anchor = new Vector2(Mathf.Lerp(anchorMin.x, anchorMax.x, pivot.x), Mathf.Lerp(anchorMin.y, anchorMax.y, pivot.y));
+				return p.min + Vector2.Scale(p.size, anchor);
+			}
+		}
+
+		public override Vector3 localPosition
+		{
+			get { var p = AnchorReference + anchoredPosition; return new Vector3(p.x, p.y, ownLocalPosition.z); }
+			set { anchoredPosition = (Vector2)value - AnchorReference; ownLocalPosition.z = value.z; }
+		}
+
+		public Vector2 offsetMin
+		{
+			get { return anchoredPosition - Vector2.Scale(sizeDelta, pivot); }
+			set { var d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); }
+		}
+		public Vector2 offsetMax
+		{
+			get { return anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); }
+			set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
+		}
+
+		public void GetWorldCorners(Vector3[] corners)
+		{
+			var r = rect;
+			corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
+			corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
+			corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
+			corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
+		}
+		public void SetSizeWithCurrentAnchors(Axis axis, float size)
+		{
+			var s = sizeDelta;
+			s[(int)axis] = size - ParentRect.size[(int)axis] * (anchorMax[(int)axis] - anchorMin[(int)axis]);
+			sizeDelta = s;
+		}
+		public enum Axis { Horizontal, Vertical }
+	}
+}
