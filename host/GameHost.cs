@@ -314,13 +314,14 @@ public partial class GameHost
 		foreach (var c in go.GetComponents<Component>())
 		{
 			Engine.Print("  " + c.GetType().Name + (c is Behaviour b && !b.enabled ? " (disabled)" : ""));
+			var shown = new HashSet<string>();
 			for (var type = c.GetType(); type != typeof(Component) && type != typeof(Behaviour) && type != typeof(MonoBehaviour) && type != typeof(UIBehaviour); type = type.BaseType)
 			{
 				foreach (var f in type.GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
-					Engine.Print("    " + f.Name + " = " + Show(f.GetValue(c)));
+					if (shown.Add(f.Name)) Engine.Print("    " + f.Name + " = " + Show(f.GetValue(c)));
 				foreach (var p in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
 				{
-					if (!p.CanRead || p.GetIndexParameters().Length > 0 || typeof(Transform).IsAssignableFrom(p.DeclaringType) && p.Name.StartsWith("local") == false && p.Name != "position" && p.Name != "rect" && p.Name != "anchoredPosition") continue;
+					if (!p.CanRead || p.GetIndexParameters().Length > 0 || p.PropertyType == typeof(Matrix4x4) || !shown.Add(p.Name)) continue;
 					object value;
 					try { value = p.GetValue(c); } catch (TargetInvocationException) { continue; }
 					Engine.Print("    " + p.Name + " = " + Show(value));
@@ -339,6 +340,7 @@ public partial class GameHost
 			case float f: return f.ToString("0.###", CultureInfo.InvariantCulture);
 			case Vector2 v: return "(" + Show(v.x) + ", " + Show(v.y) + ")";
 			case Vector3 v: return "(" + Show(v.x) + ", " + Show(v.y) + ", " + Show(v.z) + ")";
+			case UnityEngine.Events.UnityEventBase e: return e.ListenerCount + " listeners";
 			case IDictionary d: return "{" + string.Join(", ", d.Keys.Cast<object>().Select(k => Show(k) + ": " + Show(d[k]))) + "}";
 			case IEnumerable e: return "[" + string.Join(", ", e.Cast<object>().Take(12).Select(Show)) + "]";
 			default: return value.ToString();

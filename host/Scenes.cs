@@ -37,7 +37,7 @@ public partial class GameHost
 	};
 
 	// The level select map as a scene holds it: each icon's place on the map and its unlock gate.
-	static readonly Vector2[] iconPositions = { new Vector2(0, 0), new Vector2(200, 100), new Vector2(200, -100), new Vector2(450, 0), new Vector2(650, 0), new Vector2(450, -250), new Vector2(650, -250) };
+	static readonly Vector2[] iconPositions = { new Vector2(0, 300), new Vector2(200, 400), new Vector2(200, 200), new Vector2(0, -100), new Vector2(200, -100), new Vector2(450, 200), new Vector2(650, 200) };
 	static readonly LevelUnlockPrerequisiteLogicGate[] iconGates = { LevelUnlockPrerequisiteLogicGate.And, LevelUnlockPrerequisiteLogicGate.And, LevelUnlockPrerequisiteLogicGate.And, LevelUnlockPrerequisiteLogicGate.Or, LevelUnlockPrerequisiteLogicGate.And, LevelUnlockPrerequisiteLogicGate.Secondary, LevelUnlockPrerequisiteLogicGate.And };
 
 	LevelDatabase levels;
@@ -418,7 +418,6 @@ public partial class GameHost
 	void BuildLevel(string[] layout)
 	{
 		int width = layout[0].Length - 4, height = layout.Length;
-		var controller = Object.FindObjectOfType<FatController>();
 
 		var root = Make("Level", null, typeof(AudioSource), typeof(Level), typeof(Game), typeof(Build), typeof(Simulator), typeof(Squasher));
 		var level = root.GetComponent<Level>();
@@ -464,7 +463,7 @@ public partial class GameHost
 		var canvas = MakeCanvas("Level Canvas");
 		var levelUI = Fill("Level UI", canvas, typeof(LevelUI)).GetComponent<LevelUI>();
 		levelUI.buttons = Group("Level Buttons", levelUI.transform);
-		MakeButton("Back Button", levelUI.buttons.transform, -540, 300, controller.ShowLevelSelect);
+		MakeButton("Back Button", levelUI.buttons.transform, -540, 300, () => Object.FindObjectOfType<FatController>().ShowLevelSelect());
 		MakeButton("Speed Button", levelUI.buttons.transform, 540, -300, null, typeof(HoldButton));
 	}
 
@@ -554,7 +553,7 @@ public partial class GameHost
 
 		var canvas = MakeCanvas("Credits Canvas");
 		credits.buttons = Group("Credits Buttons", canvas);
-		MakeButton("Credits Back Button", credits.buttons.transform, -540, 300, Object.FindObjectOfType<FatController>().ShowLevelSelect);
+		MakeButton("Credits Back Button", credits.buttons.transform, -540, 300, () => Object.FindObjectOfType<FatController>().ShowLevelSelect());
 		credits.text = Ui("Credits Text", canvas, 0, 0, 800, 500, typeof(Text), typeof(CanvasGroup)).GetComponent<CanvasGroup>();
 		credits.text.GetComponent<Text>().text = "Credits";
 	}

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,28 +15,34 @@ public sealed class Session : IDisposable
 	public readonly string Data = Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));
 	public GameHost Host;
 
-	public Session(params string[] options)
-	{
-		Start(options);
-	}
-
-	/// <summary>Starts (or restarts) the host on the same data folder.</summary>
-	public void Start(params string[] options)
+	/// <summary>Starts (or starts again) the host on this session's data folder.</summary>
+	public Session Start(params string[] options)
 	{
 		Engine.Output = Log.Add;
 		Host = new GameHost(new[] { "--data", Data }.Concat(options).ToArray());
 		Host.Start();
+		return this;
 	}
 
-	public void Run(params string[] commands)
+	/// <summary>Writes a profile's progress file (GameState fields), as an earlier run would have.</summary>
+	public Session Save(string profile, string fields, bool playing = false)
+	{
+		Directory.CreateDirectory(Path.Combine(Data, profile));
+		System.IO.File.WriteAllText(Path.Combine(Data, profile, "progress"), "{\"id\":5,\"playing\":" + (playing ? "true" : "false") + ",\"levelStatesKeys\":[],\"levelStatesValues\":[]," + fields + "}");
+		return this;
+	}
+
+	public Session Run(params string[] commands)
 	{
 		foreach (var command in commands) Host.Run(command);
 		Assert.Empty(Engine.Exceptions);
+		return this;
 	}
 
 	public bool Printed(string text) { return Log.Any(line => line.Contains(text)); }
-
+	public string File(params string[] path) { return System.IO.File.ReadAllText(Path.Combine(new[] { Data }.Concat(path).ToArray())); }
 	public static T Find<T>(string name) { return GameObject.Find(name).GetComponent<T>(); }
+	public static bool Loaded(string scene) { return SceneManager.GetSceneByName(scene).isLoaded; }
 
 	public void Dispose()
 	{

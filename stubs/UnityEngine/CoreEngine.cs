@@ -71,8 +71,11 @@ namespace UnityEngine
 			var made = built;
 			try { builders[name](); }
 			finally { building = outer; built = outerBuilt; }
-			foreach (var go in made)
-				if (!go.destroyed && go.activeInHierarchy) WakeObject(go);
+			// Every object of the scene is awake before any is enabled.
+			var awake = made.Where(go => !go.destroyed && go.activeInHierarchy).SelectMany(go => go.components.OfType<MonoBehaviour>()).ToArray();
+			foreach (var mb in awake)
+				if (!mb.awoken && !mb.destroyed) { mb.awoken = true; Call(mb, "Awake"); }
+			foreach (var mb in awake) Wake(mb);
 			return data;
 		}
 
@@ -243,7 +246,7 @@ namespace UnityEngine
 			for (var t = target.GetType(); t != null && t != typeof(object); t = t.BaseType)
 				foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
-					if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.GetValue(target) != null) continue;
+					if (f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0 || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.GetValue(target) != null) continue;
 					var type = f.FieldType;
 					if (type == typeof(string)) f.SetValue(target, "");
 					else if (type.IsArray) f.SetValue(target, Array.CreateInstance(type.GetElementType(), 0));
