@@ -23,7 +23,7 @@ public partial class GameHost
 		{
 			"   ..#.... ",
 			"   ....A.. ",
-			"CL-<..+...D",
+			"CL-<..+..-D",
 			"   ....... ",
 			"   ..B.... ",
 		},
@@ -473,7 +473,7 @@ public partial class GameHost
 		switch (tile)
 		{
 			case '-': case '|': case '+': case '<': case '>': case '^': case 'v':
-				var track = Make("Track", container, typeof(Track)).GetComponent<Track>();
+				var track = Make("Track " + position.x + "," + position.y, container, typeof(Track)).GetComponent<Track>();
 				track.type = tile == '+' ? TrackType.Crossing : tile == '-' || tile == '|' ? TrackType.Straight : TrackType.Partial;
 				track.locked = tile == '-' || tile == '|' || tile == '+';
 				track.direction = tile == '|' || tile == '^' || tile == '+' ? Vector2i.up : tile == 'v' ? Vector2i.down : tile == '<' ? Vector2i.left : Vector2i.right;
