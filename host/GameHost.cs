@@ -174,17 +174,13 @@ public partial class GameHost
 		events.Add(() =>
 		{
 			ExecuteEvents.ExecuteHierarchy(target, e, ExecuteEvents.pointerEnterHandler);
-			e.pointerPress = ExecuteEvents.ExecuteHierarchy(target, e, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
-			e.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(target);
-			if (e.pointerDrag != null) ExecuteEvents.Execute(e.pointerDrag, e, ExecuteEvents.initializePotentialDrag);
+			Press(target, e);
 		});
 		Step();
 		Pointing(position, 0, false, TouchPhase.Ended);
 		events.Add(() =>
 		{
-			if (e.pointerPress != null) ExecuteEvents.Execute(e.pointerPress, e, ExecuteEvents.pointerUpHandler);
-			var clicked = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
-			if (clicked != null && clicked == e.pointerPress) ExecuteEvents.Execute(clicked, e, ExecuteEvents.pointerClickHandler);
+			Release(target, e);
 			ExecuteEvents.ExecuteHierarchy(target, e, ExecuteEvents.pointerExitHandler);
 		});
 		Step();
@@ -207,7 +203,7 @@ public partial class GameHost
 			Step();
 		}
 		Pointing(to, mouse, false, TouchPhase.Ended);
-		events.Add(() => Release(e));
+		events.Add(() => Release(target, e));
 		Step();
 		Pointing(to, mouse, false, TouchPhase.Canceled);
 	}
@@ -230,14 +226,17 @@ public partial class GameHost
 			Step();
 		}
 		Input.SetTouches(new Touch { fingerId = 0, position = a1, phase = TouchPhase.Ended }, new Touch { fingerId = 1, position = b1, phase = TouchPhase.Ended });
-		events.Add(() => { Release(b); Release(a); });
+		events.Add(() => { Release(target, b); Release(target, a); });
 		Step();
 		Input.SetTouches();
 	}
 
+	// As Unity's input module: the press goes to the first handler up from the target (else its click
+	// handler), a drag begins once the pointer has moved 10 px, taking the press from an object that is
+	// not the drag handler, and a release on the pressed object is a click.
 	static void Press(GameObject target, PointerEventData e)
 	{
-		e.pointerPress = ExecuteEvents.ExecuteHierarchy(target, e, ExecuteEvents.pointerDownHandler);
+		e.pointerPress = ExecuteEvents.ExecuteHierarchy(target, e, ExecuteEvents.pointerDownHandler) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
 		e.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(target);
 		if (e.pointerDrag != null) ExecuteEvents.Execute(e.pointerDrag, e, ExecuteEvents.initializePotentialDrag);
 	}
@@ -247,17 +246,28 @@ public partial class GameHost
 		e.delta = position - e.position;
 		e.position = position;
 		if (e.pointerDrag == null) return;
-		if (!e.dragging)
+		if (!e.dragging && (position - e.pressPosition).sqrMagnitude >= 100)
 		{
 			e.dragging = true;
 			ExecuteEvents.Execute(e.pointerDrag, e, ExecuteEvents.beginDragHandler);
 		}
+		if (!e.dragging) return;
+		if (e.pointerPress != e.pointerDrag)
+		{
+			ExecuteEvents.Execute(e.pointerPress, e, ExecuteEvents.pointerUpHandler);
+			e.eligibleForClick = false;
+			e.pointerPress = null;
+		}
 		ExecuteEvents.Execute(e.pointerDrag, e, ExecuteEvents.dragHandler);
 	}
 
-	static void Release(PointerEventData e)
+	static void Release(GameObject target, PointerEventData e)
 	{
-		if (e.pointerPress != null) ExecuteEvents.Execute(e.pointerPress, e, ExecuteEvents.pointerUpHandler);
+		ExecuteEvents.Execute(e.pointerPress, e, ExecuteEvents.pointerUpHandler);
+		if (e.eligibleForClick && e.pointerPress != null && e.pointerPress == ExecuteEvents.GetEventHandler<IPointerClickHandler>(target))
+			ExecuteEvents.Execute(e.pointerPress, e, ExecuteEvents.pointerClickHandler);
+		e.eligibleForClick = false;
+		e.pointerPress = null;
 		if (e.pointerDrag != null && e.dragging) ExecuteEvents.Execute(e.pointerDrag, e, ExecuteEvents.endDragHandler);
 		e.dragging = false;
 	}

@@ -320,6 +320,9 @@ public partial class GameHost
 	{
 		var rect = Fill("Options Menu", ui.transform, typeof(Image), typeof(CanvasGroup), typeof(AudioSource), typeof(OptionsMenu));
 		var menu = rect.GetComponent<OptionsMenu>();
+		// The scene holds the outer hitbox's handler after the menu, so the menu sees a stolen click first.
+		Object.DestroyImmediate(rect.GetComponent<HandleSelectableOuterHitbox>());
+		rect.gameObject.AddComponent<HandleSelectableOuterHitbox>();
 		menu.sounds = sounds;
 		menu.achievements = achievements;
 		menu.levelSelect = levelSelect;
