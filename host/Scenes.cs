@@ -319,6 +319,9 @@ public partial class GameHost
 	OptionsMenu BuildOptionsMenu(LevelSelectButtons ui, LevelSelect levelSelect)
 	{
 		var rect = Fill("Options Menu", ui.transform, typeof(Image), typeof(CanvasGroup), typeof(AudioSource), typeof(OptionsMenu));
+		// The scene holds the outer hitbox handler after the menu, so OnPointerClick sees a press it took (HasStolenFocus).
+		Object.DestroyImmediate(rect.GetComponent<HandleSelectableOuterHitbox>());
+		rect.gameObject.AddComponent<HandleSelectableOuterHitbox>();
 		var menu = rect.GetComponent<OptionsMenu>();
 		menu.sounds = sounds;
 		menu.achievements = achievements;
