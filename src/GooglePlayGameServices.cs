@@ -153,6 +153,7 @@ public class GooglePlayGameServices : MonoBehaviour
 		if (!config.CloudSave)
 		{
 			// NOTE - this provides no feedback to the caller
+			Debug.Log("GooglePlayGameServices.Synchronize skipped: cloud save is off");
 			return;
 		}
 		switch (state)
