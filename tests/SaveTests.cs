@@ -138,6 +138,21 @@ public class SaveTests
 	}
 
 	[Theory]
+	[InlineData(0, "succeeded: state is already Opening", 1)]
+	[InlineData(1, "succeeded: state is already Reading", 1)]
+	[InlineData(2, "queued: state is already Saving", 2)]
+	public void ASynchronisationAskedForDuringAnotherJoinsItOrRunsAfter(int frames, string why, int saves)
+	{
+		using (var session = new Session().Start(Android))
+		{
+			for (int i = 0; i < frames; i++) session.Host.Step();
+			session.Run("pause", "resume", "wait 1");
+			Assert.True(session.Printed("Synchronize " + why));
+			Assert.Equal(saves, session.Log.Count(line => line.Contains("OnSave status: Success")));
+		}
+	}
+
+	[Theory]
 	[InlineData("Android")]
 	[InlineData("LinuxPlayer")]
 	public void PacksAllPacksAndTheFinalSecretAreReportedOnAndroidElseLogged(string platform)
@@ -202,8 +217,7 @@ public class SaveTests
 			session.Start("--start-in", "Level 1").Run("wait 1");
 			var profiles = Object.FindObjectOfType<Profiles>();
 			Assert.Equal("profile_2", profiles.Current.id);
-			Assert.True(profiles.Preview("profile_1").fresh);
-			Assert.Null(profiles.Preview("profile_3"));
+			Assert.True(profiles.Preview("profile_1").fresh && profiles.Preview("profile_3") == null);
 			Assert.Equal("profile_1", profiles.PreviewMostRecentlyModified().id);
 			profiles.Open("profile_3");
 			Assert.Equal(2, profiles.Count);
@@ -224,8 +238,7 @@ public class SaveTests
 			Assert.True(progress.Complete(0) && !progress.Complete(0) && progress.JustCompletedType == DoorExitType.Primary);
 			Assert.True(progress.SecondaryComplete(1) && !progress.SecondaryComplete(1) && progress.JustCompleted == 1 && progress.JustCompletedType == DoorExitType.Secondary);
 			Assert.True(progress.SecretComplete(1) && progress.SecretComplete(3) && progress.JustCompletedSecret);
-			Assert.True(progress.HasUnlockedFinalLevelTwoMonoliths());
-			Assert.False(progress.HasUnlockedFinalLevelFourMonoliths());
+			Assert.True(progress.HasUnlockedFinalLevelTwoMonoliths() && !progress.HasUnlockedFinalLevelFourMonoliths());
 		}
 	}
 
