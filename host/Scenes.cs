@@ -323,9 +323,6 @@ public partial class GameHost
 		Object.DestroyImmediate(rect.GetComponent<HandleSelectableOuterHitbox>());
 		rect.gameObject.AddComponent<HandleSelectableOuterHitbox>();
 		var menu = rect.GetComponent<OptionsMenu>();
-		// The scene holds the outer hitbox's handler after the menu, so the menu sees a stolen click first.
-		Object.DestroyImmediate(rect.GetComponent<HandleSelectableOuterHitbox>());
-		rect.gameObject.AddComponent<HandleSelectableOuterHitbox>();
 		menu.sounds = sounds;
 		menu.achievements = achievements;
 		menu.levelSelect = levelSelect;
