@@ -5,7 +5,6 @@ namespace UnityEngine
 	{
 		static System.Random generator = new System.Random();
 
-		public static void InitState(int seed) { generator = new System.Random(seed); }
 		// A float in [0, 1], both ends included.
 		public static float value => generator.Next(0x1000001) / (float)0x1000000;
 		public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
