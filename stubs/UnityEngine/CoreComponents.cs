@@ -8,20 +8,14 @@ namespace UnityEngine
 {
 	public partial class Camera : Behaviour
 	{
-		public bool orthographic = true;
 		public float orthographicSize = 5;
 		public float nearClipPlane = 0.3f;
-		public float farClipPlane = 1000;
-		public float depth;
-		public Color backgroundColor;
 
 		public static Camera main
 		{
 			get { return FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera")); }
 		}
 		public float aspect { get { return (float)Screen.width / Mathf.Max(1, Screen.height); } }
-		public int pixelWidth { get { return Screen.width; } }
-		public int pixelHeight { get { return Screen.height; } }
 		/// <summary>Camera space looks down -z, as in Unity.</summary>
 		public Matrix4x4 worldToCameraMatrix
 		{
@@ -42,9 +36,7 @@ namespace UnityEngine
 
 	public partial class Renderer : Component
 	{
-		public bool enabled = true;
 		public Material sharedMaterial;
-		public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
 		/// <summary>A unit cube around the transform, scaled by it.</summary>
 		public Bounds bounds
 		{
@@ -70,12 +62,7 @@ namespace UnityEngine
 		/// <summary>The stand-in's own: the float properties set on it, by id.</summary>
 		public readonly Dictionary<int, float> floats = new Dictionary<int, float>();
 		public Material(Shader shader) { this.shader = shader; }
-		public Material(Material source) { shader = source.shader; foreach (var kv in source.floats) floats[kv.Key] = kv.Value; }
 		public void SetFloat(int id, float value) { floats[id] = value; }
-		public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
-		public float GetFloat(int id) { return floats.TryGetValue(id, out var v) ? v : 0; }
-		public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
-		public bool HasProperty(string name) { return true; }
 	}
 
 	public partial class RuntimeAnimatorController : Object { }
@@ -103,18 +90,12 @@ namespace UnityEngine
 		}
 		public void SetBool(string name, bool value) { parameters[name] = value; }
 		public bool GetBool(string name) { return parameters.TryGetValue(name, out var v) && v is bool b && b; }
-		public void SetFloat(string name, float value) { parameters[name] = value; }
-		public float GetFloat(string name) { return parameters.TryGetValue(name, out var v) && v is float f ? f : 0; }
-		public void SetInteger(string name, int value) { parameters[name] = value; }
-		public int GetInteger(string name) { return parameters.TryGetValue(name, out var v) && v is int i ? i : 0; }
 		public void SetTrigger(string name) { parameters[name] = true; triggers.Add(name); }
-		public void ResetTrigger(string name) { parameters[name] = false; }
 		public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
 		{
 			state.fullPathHash = state.shortNameHash = stateNameHash;
 			if (!float.IsNegativeInfinity(normalizedTime)) state.normalizedTime = normalizedTime;
 		}
-		public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) { Play(StringToHash(stateName), layer, normalizedTime); }
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return state; }
 	}
 
@@ -133,9 +114,6 @@ namespace UnityEngine
 		public AudioClip clip;
 		public bool loop;
 		public float volume = 1;
-		public bool mute;
-		public float pitch = 1;
-		public bool playOnAwake;
 		bool playing;
 		float startedAt;
 
@@ -151,13 +129,9 @@ namespace UnityEngine
 		{
 			Engine.Print("Audio " + name + ": " + (clip == null ? "nothing" : clip.name) + " once at volume " + (volume * volumeScale).ToString("0.##"));
 		}
-		public void Stop() { playing = false; }
 	}
 
-	public partial class AudioListener : Behaviour
-	{
-		public static float volume { get; set; } = 1;
-	}
+	public partial class AudioListener : Behaviour { }
 
 	public abstract partial class Collider2D : Behaviour
 	{
@@ -172,11 +146,6 @@ namespace UnityEngine
 			var p = (Vector2)transform.InverseTransformPoint(point) - offset;
 			return Mathf.Abs(p.x) <= size.x / 2 && Mathf.Abs(p.y) <= size.y / 2;
 		}
-	}
-	public partial class CircleCollider2D : Collider2D
-	{
-		public float radius = 0.5f;
-		public override bool OverlapPoint(Vector2 point) { return ((Vector2)transform.InverseTransformPoint(point) - offset).magnitude <= radius; }
 	}
 
 	public static partial class Physics2D

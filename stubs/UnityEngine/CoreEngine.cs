@@ -48,7 +48,6 @@ namespace UnityEngine
 		}
 
 		public static void RegisterScene(string name, Action build) { builders[name] = build; }
-		public static bool HasScene(string name) { return builders.ContainsKey(name); }
 
 		/// <summary>Runs an action at the start of the next frame (asynchronous callbacks).</summary>
 		public static void Post(Action action) { posted.Add(action); }
@@ -324,8 +323,6 @@ namespace UnityEngine
 			endOfFramePhase = false;
 		}
 
-		internal static void Finished(Coroutine co) { }
-
 		// The frame.
 
 		/// <summary>Runs one frame of the given length in seconds.</summary>
@@ -406,7 +403,6 @@ namespace UnityEngine
 		public bool isDone { get; internal set; }
 		public float progress { get; internal set; }
 		public bool allowSceneActivation = true;
-		public int priority;
 		public event Action<AsyncOperation> completed;
 		internal void Complete() { isDone = true; progress = 1; if (completed != null) completed(this); }
 	}
@@ -415,12 +411,10 @@ namespace UnityEngine
 	{
 		public static float deltaTime { get; private set; }
 		public static float unscaledDeltaTime { get; private set; }
-		public static float smoothDeltaTime { get { return deltaTime; } }
 		public static float time { get; private set; }
 		public static float unscaledTime { get; private set; }
 		public static float realtimeSinceStartup { get; private set; }
 		public static float timeScale { get; set; } = 1;
-		public static float fixedDeltaTime { get; set; } = 0.02f;
 		public static int frameCount { get; internal set; }
 
 		internal static void Advance(float seconds)
@@ -445,9 +439,6 @@ namespace UnityEngine.SceneManagement
 		internal Scene(Engine.SceneData data) { this.data = data; }
 		public string name { get { return data == null ? null : data.name; } }
 		public bool isLoaded { get { return data != null && data.loaded; } }
-		public int buildIndex { get { return data == null ? -1 : Engine.Scenes.IndexOf(data); } }
-		public bool IsValid() { return data != null; }
-		public int rootCount { get { return data == null ? 0 : data.roots.Count; } }
 		public GameObject[] GetRootGameObjects() { return data == null ? new GameObject[0] : data.roots.Where(r => !r.destroyed).ToArray(); }
 		public static bool operator ==(Scene a, Scene b) { return a.data == b.data; }
 		public static bool operator !=(Scene a, Scene b) { return a.data != b.data; }
@@ -468,6 +459,5 @@ namespace UnityEngine.SceneManagement
 			return Engine.LoadAsync(sceneName);
 		}
 		public static AsyncOperation UnloadSceneAsync(string sceneName) { return Engine.UnloadAsync(Engine.Find(sceneName)); }
-		public static AsyncOperation UnloadSceneAsync(Scene scene) { return Engine.UnloadAsync(scene.data); }
 	}
 }

@@ -16,8 +16,6 @@ namespace UnityEngine
 		Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown
 	}
 
-	public enum ScreenOrientation { Unknown, Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation }
-
 	public struct Resolution
 	{
 		public int width { get; set; }
@@ -35,11 +33,7 @@ namespace UnityEngine
 		public static float dpi { get; set; } = 96;
 		public static bool autorotateToPortrait { get; set; }
 		public static bool autorotateToPortraitUpsideDown { get; set; }
-		public static bool autorotateToLandscapeLeft { get; set; } = true;
-		public static bool autorotateToLandscapeRight { get; set; } = true;
-		public static ScreenOrientation orientation { get; set; } = ScreenOrientation.AutoRotation;
 		public static Resolution currentResolution { get { return full ? new Resolution { width = width, height = height, refreshRate = display.refreshRate } : display; } }
-		public static Resolution[] resolutions { get { return new[] { display }; } }
 		public static bool fullScreen
 		{
 			get { return full; }
@@ -68,28 +62,22 @@ namespace UnityEngine
 		public static bool isPlaying { get { return true; } }
 		/// <summary>Settable: the stand-in's own.</summary>
 		public static string persistentDataPath { get; set; } = "";
-		public static string dataPath { get; set; } = AppContext.BaseDirectory;
+		public static string dataPath { get; } = AppContext.BaseDirectory;
 		public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 		public static int targetFrameRate { get; set; } = -1;
-		public static string version { get { return "1.0"; } }
 		public static void OpenURL(string url) { Engine.Print("Application.OpenURL: " + url); }
 		public static void Quit() { Engine.QuitRequested = true; Engine.Print("Application.Quit"); }
 	}
 
 	public static partial class SystemInfo
 	{
-		public static string deviceModel { get; set; } = "PC";
+		public static string deviceModel { get; } = "PC";
 	}
 
 	public static partial class Debug
 	{
-		public static bool isDebugBuild { get { return true; } }
 		public static void Log(object message) { Engine.Print(message == null ? "Null" : message.ToString()); }
-		public static void Log(object message, Object context) { Log(message); }
-		public static void LogFormat(string format, params object[] args) { Log(string.Format(format, args)); }
-		public static void LogWarning(object message) { Log("Warning: " + message); }
 		public static void LogError(object message) { Log("Error: " + message); }
-		public static void LogErrorFormat(string format, params object[] args) { LogError(string.Format(format, args)); }
 		public static void LogException(Exception exception) { Engine.LogException(exception); }
 	}
 
@@ -99,35 +87,27 @@ namespace UnityEngine
 	{
 		public int fingerId { get; set; }
 		public Vector2 position { get; set; }
-		public Vector2 deltaPosition { get; set; }
-		public float deltaTime { get; set; }
-		public int tapCount { get; set; }
 		public TouchPhase phase { get; set; }
 	}
 
 	public static partial class Input
 	{
 		static readonly bool[] held = new bool[3], down = new bool[3], up = new bool[3];
-		static readonly HashSet<string> buttonsHeld = new HashSet<string>(), buttonsDown = new HashSet<string>(), buttonsUp = new HashSet<string>();
+		static readonly HashSet<string> buttonsHeld = new HashSet<string>(), buttonsDown = new HashSet<string>();
 		static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 		static Touch[] touchList = new Touch[0];
 
 		/// <summary>Settable: the stand-in's own (true with a mouse, false on a phone).</summary>
 		public static bool mousePresent { get; set; } = true;
-		public static bool touchSupported { get { return Application.isMobilePlatform; } }
 		public static Vector3 mousePosition { get; set; }
 		public static Vector2 mouseScrollDelta { get; set; }
 		public static bool GetMouseButton(int button) { return held[button]; }
 		public static bool GetMouseButtonDown(int button) { return down[button]; }
 		public static bool GetMouseButtonUp(int button) { return up[button]; }
-		public static bool GetButton(string name) { return buttonsHeld.Contains(name); }
 		public static bool GetButtonDown(string name) { return buttonsDown.Contains(name); }
-		public static bool GetButtonUp(string name) { return buttonsUp.Contains(name); }
 		public static float GetAxis(string name) { return axes.TryGetValue(name, out var v) ? v : 0; }
-		public static float GetAxisRaw(string name) { return GetAxis(name); }
 		public static int touchCount { get { return touchList.Length; } }
 		public static Touch GetTouch(int index) { return touchList[index]; }
-		public static Touch[] touches { get { return (Touch[])touchList.Clone(); } }
 
 		/// <summary>The stand-in's own: a mouse button goes down or up (this frame's edge).</summary>
 		public static void SetMouseButton(int button, bool pressed)
@@ -140,7 +120,7 @@ namespace UnityEngine
 		public static void SetButton(string name, bool pressed, float axis = 0)
 		{
 			if (pressed && buttonsHeld.Add(name)) buttonsDown.Add(name);
-			if (!pressed && buttonsHeld.Remove(name)) buttonsUp.Add(name);
+			if (!pressed) buttonsHeld.Remove(name);
 			axes[name] = pressed ? axis : 0;
 		}
 		/// <summary>The stand-in's own: the touches of this frame.</summary>
@@ -149,7 +129,7 @@ namespace UnityEngine
 		internal static void EndFrame()
 		{
 			Array.Clear(down, 0, 3); Array.Clear(up, 0, 3);
-			buttonsDown.Clear(); buttonsUp.Clear();
+			buttonsDown.Clear();
 			mouseScrollDelta = Vector2.zero;
 		}
 		internal static void Reset()
@@ -168,7 +148,5 @@ namespace UnityEngine
 		public EventType type = EventType.Repaint;
 		public Vector2 delta;
 		public Vector2 mousePosition;
-		public int button;
-		public void Use() { type = EventType.Used; }
 	}
 }

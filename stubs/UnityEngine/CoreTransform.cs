@@ -16,33 +16,13 @@ namespace UnityEngine
 		public virtual Vector3 localPosition { get { return ownLocalPosition; } set { ownLocalPosition = value; } }
 		public Quaternion localRotation { get { return ownLocalRotation; } set { ownLocalRotation = value; } }
 		public Vector3 localScale { get { return ownLocalScale; } set { ownLocalScale = value; } }
-		public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
 
 		public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
 		public Transform root { get { var t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
 		public int childCount { get { return children.Count; } }
 		public Transform GetChild(int index) { return children[index]; }
-		public int GetSiblingIndex() { return parentTransform == null ? 0 : parentTransform.children.IndexOf(this); }
-		public void SetSiblingIndex(int index) { if (parentTransform == null) return; var list = parentTransform.children; list.Remove(this); list.Insert(Mathf.Clamp(index, 0, list.Count), this); }
-		public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-		public void SetAsFirstSibling() { SetSiblingIndex(0); }
 		public IEnumerator GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
-		public bool IsChildOf(Transform other) { for (var t = this; t != null; t = t.parentTransform) if (t == other) return true; return false; }
 
-		public Transform Find(string path)
-		{
-			var current = this;
-			foreach (var part in path.Split('/'))
-			{
-				Transform next = null;
-				foreach (var child in current.children) if (child.name == part) { next = child; break; }
-				if (next == null) return null;
-				current = next;
-			}
-			return current;
-		}
-
-		public void SetParent(Transform newParent) { SetParent(newParent, true); }
 		public void SetParent(Transform newParent, bool worldPositionStays)
 		{
 			if (newParent == parentTransform) return;
@@ -103,22 +83,12 @@ namespace UnityEngine
 			v = localRotation * Vector3.Scale(localScale, v);
 			return parentTransform == null ? v : parentTransform.TransformVector(v);
 		}
-		public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 		public Vector3 InverseTransformPoint(Vector3 p)
 		{
 			if (parentTransform != null) p = parentTransform.InverseTransformPoint(p);
 			return Unscale(Quaternion.Inverse(localRotation) * (p - localPosition));
 		}
-		public Vector3 InverseTransformVector(Vector3 v)
-		{
-			if (parentTransform != null) v = parentTransform.InverseTransformVector(v);
-			return Unscale(Quaternion.Inverse(localRotation) * v);
-		}
-		public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 		Vector3 Unscale(Vector3 v) { return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z)); }
-
-		public Matrix4x4 localToWorldMatrix { get { var m = Matrix4x4.TRS(localPosition, localRotation, localScale); return parentTransform == null ? m : parentTransform.localToWorldMatrix * m; } }
-		public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
 	}
 
 	public partial class RectTransform : Transform
@@ -166,21 +136,5 @@ namespace UnityEngine
 			get { return anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); }
 			set { var d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
 		}
-
-		public void GetWorldCorners(Vector3[] corners)
-		{
-			var r = rect;
-			corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
-			corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-			corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
-			corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-		}
-		public void SetSizeWithCurrentAnchors(Axis axis, float size)
-		{
-			var s = sizeDelta;
-			s[(int)axis] = size - ParentRect.size[(int)axis] * (anchorMax[(int)axis] - anchorMin[(int)axis]);
-			sizeDelta = s;
-		}
-		public enum Axis { Horizontal, Vertical }
 	}
 }
