@@ -11,14 +11,8 @@ namespace UnityEngine.EventSystems
 
 		GameObject selected;
 
-		// The first enabled event system; setting one moves it to the front.
-		public static EventSystem current
-		{
-			get { return systems.Count > 0 ? systems[0] : null; }
-			set { systems.Remove(value); if (value != null) systems.Insert(0, value); }
-		}
-
-		public GameObject currentSelectedGameObject { get { return selected; } }
+		// The first enabled event system.
+		public static EventSystem current { get { return systems.Count > 0 ? systems[0] : null; } }
 
 		protected override void OnEnable() { base.OnEnable(); systems.Add(this); }
 

@@ -5,21 +5,15 @@ namespace UnityEngine.EventSystems
 	{
 		public enum InputButton { Left = 0, Right = 1, Middle = 2 }
 
-		public GameObject pointerEnter { get; set; }
 		public GameObject pointerPress { get; set; }
 		public GameObject pointerDrag { get; set; }
-		public RaycastResult pointerCurrentRaycast { get; set; }
-		public RaycastResult pointerPressRaycast { get; set; }
 		public bool eligibleForClick { get; set; }
 		// Mouse pointers have negative ids, touches their finger index.
 		public int pointerId { get; set; } = -1;
 		public Vector2 position { get; set; }
 		public Vector2 delta { get; set; }
 		public Vector2 pressPosition { get; set; }
-		public float clickTime { get; set; }
-		public int clickCount { get; set; }
 		public Vector2 scrollDelta { get; set; }
-		public bool useDragThreshold { get; set; } = true;
 		public bool dragging { get; set; }
 		public InputButton button { get; set; }
 

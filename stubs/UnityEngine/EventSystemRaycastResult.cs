@@ -4,13 +4,10 @@ namespace UnityEngine.EventSystems
 	public struct RaycastResult
 	{
 		public GameObject gameObject;
-		public float distance;
 		public float index;
 		// The draw order: a higher depth is drawn later, on top.
 		public int depth;
 		public Vector3 worldPosition;
 		public Vector2 screenPosition;
-
-		public bool isValid { get { return gameObject != null; } }
 	}
 }

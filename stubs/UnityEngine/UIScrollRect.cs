@@ -32,15 +32,10 @@ namespace UnityEngine.UI
 		Vector2 viewMin, viewMax, contentMin, contentMax;
 
 		public RectTransform viewRect { get { return viewport != null ? viewport : (RectTransform)transform; } }
-		public Vector2 velocity { get { return currentVelocity; } set { currentVelocity = value; } }
 
 		public float horizontalNormalizedPosition { get { return GetNormalized(0); } set { SetNormalized(0, value); } }
 		public float verticalNormalizedPosition { get { return GetNormalized(1); } set { SetNormalized(1, value); } }
-		public Vector2 normalizedPosition
-		{
-			get { return new Vector2(GetNormalized(0), GetNormalized(1)); }
-			set { SetNormalized(0, value.x); SetNormalized(1, value.y); }
-		}
+		public Vector2 normalizedPosition { get { return new Vector2(GetNormalized(0), GetNormalized(1)); } }
 
 		public override bool IsActive() { return base.IsActive() && content != null; }
 

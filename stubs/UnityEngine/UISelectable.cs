@@ -8,7 +8,7 @@ namespace UnityEngine.UI
 		public bool interactable = true;
 		public Graphic targetGraphic;
 
-		public Image image { get { return targetGraphic as Image; } set { targetGraphic = value; } }
+		public Image image { get { return targetGraphic as Image; } }
 		public Animator animator { get { return GetComponent<Animator>(); } }
 
 		protected override void Awake()

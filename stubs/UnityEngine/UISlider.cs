@@ -12,9 +12,6 @@ namespace UnityEngine.UI
 
 		float min = 0, max = 1, current;
 
-		public float minValue { get { return min; } set { min = value; Set(current); } }
-		public float maxValue { get { return max; } set { max = value; Set(current); } }
-
 		// Clamped to minValue..maxValue; raises onValueChanged only when the value changes.
 		public float value { get { return current; } set { Set(value); } }
 
