@@ -106,7 +106,7 @@ public partial class GameHost
 				case "rdrag": Drag(Find(Name(words, 4)), Point(words, 4), Point(words, 2), PointerEventData.InputButton.Right); break;
 				case "key": Key(words[1]); break;
 				case "scroll": Scroll(Number(words[1]), new Vector2(Number(words[2]), Number(words[3]))); break;
-				case "slide": Find(Name(words, 1)).GetComponent<Slider>().value = Number(words[words.Length - 1]); Step(); break;
+				case "slide": Slide(Find(Name(words, 1)).GetComponent<Slider>(), Number(words[words.Length - 1])); break;
 				case "touch": Pinch(Find(Name(words, 8)), Point(words, 8), Point(words, 6), Point(words, 4), Point(words, 2)); break;
 				case "pause": Engine.Pause(true); Step(); break;
 				case "resume": Engine.Pause(false); Step(); break;
@@ -185,6 +185,13 @@ public partial class GameHost
 		});
 		Step();
 		Pointing(position, 0, false, TouchPhase.Canceled);
+	}
+
+	/// <summary>Moves a slider that a pointer could reach: active and interactable, as a click needs.</summary>
+	void Slide(Slider slider, float value)
+	{
+		if (slider.IsActive() && slider.IsInteractable()) slider.value = value;
+		Step();
 	}
 
 	void Drag(GameObject target, Vector2 from, Vector2 to, PointerEventData.InputButton button)

@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 public partial class GameHost
 {
-	// The levels, by the database's filenames, as tile text. Three columns before the grid: carriage C,
+	// The levels, in the database's order, as tile text. Three columns before the grid: carriage C,
 	// locomotive L and the tunnel's locked mouth -; one column after: the outer exit door D.
 	// On the grid: . free, # obstacle, - | locked straight, + crossing, < > ^ v an unlocked track end
 	// pointing back along its line, A B a wormhole pair.
@@ -32,6 +32,44 @@ public partial class GameHost
 			"CL-<.#..D",
 			"   ..+.. ",
 			"   ..... ",
+		},
+		new[]
+		{
+			"   ..#.... ",
+			"   ....A.. ",
+			"CL-<..+..-D",
+			"   ....... ",
+			"   ..B...# ",
+		},
+		new[]
+		{
+			"   ..... ",
+			"CL-<.#..D",
+			"   ..+.. ",
+			"   ....# ",
+		},
+		new[]
+		{
+			"   ..#.... ",
+			"   ....A.. ",
+			"CL-<..+..-D",
+			"   ....... ",
+			"   ..B..#. ",
+		},
+		new[]
+		{
+			"   ..... ",
+			"CL-<.#..D",
+			"   ..+.. ",
+			"   ...#. ",
+		},
+		new[]
+		{
+			"   ..#.... ",
+			"   ....A.. ",
+			"CL-<..+..-D",
+			"   ....... ",
+			"   ..B.#.. ",
 		},
 	};
 
@@ -77,7 +115,7 @@ public partial class GameHost
 		Engine.RegisterScene("Credits", BuildCredits);
 		for (int i = 0; i < levels.Metadata.Count; i++)
 		{
-			var layout = layouts[i % layouts.Length];
+			var layout = layouts[i];
 			Engine.RegisterScene(levels.Metadata[i].filename, () => BuildLevel(layout));
 		}
 		var previous = Engine.InputPhase;
@@ -277,6 +315,8 @@ public partial class GameHost
 			line.dashed = Fill(name + " Dashed", rect, typeof(Image)).GetComponent<Image>();
 			line.fadeLeft = Fill(name + " Fade Left", rect, typeof(Image)).GetComponent<Image>();
 			line.fadeRight = Fill(name + " Fade Right", rect, typeof(Image)).GetComponent<Image>();
+			line.fadeLeft.gameObject.SetActive(false);
+			line.fadeRight.gameObject.SetActive(false);
 		}
 		for (int pack = 0; pack < levels.Packs.Count; pack++)
 		{
@@ -302,6 +342,8 @@ public partial class GameHost
 		options.menu = ui.menu;
 		options.buttons = ui.menuButtons;
 		options.gameObject.SetActive(false);
+		// The scene holds the top level laid out (LayoutMenu runs in edit mode) as this platform shows it, after the menu's Awake hides what it lacks.
+		Engine.Post(() => { options.gameObject.SetActive(true); options.container.GetComponent<LayoutMenu>().AutoLayout(); options.gameObject.SetActive(false); });
 
 		var popup = Ui("Rate The Game Popup", canvas, 0, 0, 600, 400, typeof(Image), typeof(CanvasGroup), typeof(RateTheGamePopup)).GetComponent<RateTheGamePopup>();
 		popup.group = popup.GetComponent<CanvasGroup>();

@@ -153,7 +153,6 @@ public class GooglePlayGameServices : MonoBehaviour
 		if (!config.CloudSave)
 		{
 			// NOTE - this provides no feedback to the caller
-			Debug.Log("GooglePlayGameServices.Synchronize skipped: cloud save is off");
 			return;
 		}
 		switch (state)

@@ -22,11 +22,16 @@ public class Sounds : ScriptableObject
 
     private Config config;
 
-    public void Play(AudioClip clip, AudioSource source)
+    float Volume()
     {
         if (!config)
             config = FindObjectOfType<Config>();
-        source.PlayOneShot(clip, config ? config.SoundsVolume : 1f);
+        return config ? config.SoundsVolume : 1f;
+    }
+
+    public void Play(AudioClip clip, AudioSource source)
+    {
+        source.PlayOneShot(clip, Volume());
     }
 
     public void Loop(AudioClip clip, AudioSource source, bool restart = true)
@@ -35,6 +40,7 @@ public class Sounds : ScriptableObject
             return;
         source.clip = clip;
         source.loop = true;
+        source.volume = Volume();
         source.Play();
     }
 

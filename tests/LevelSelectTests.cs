@@ -41,6 +41,17 @@ public class LevelSelectTests
 	}
 
 	[Fact]
+	public void OnTheFirstShowOnlyLinesToAHiddenOrBonusPackFade()
+	{
+		using (OpenLevelSelect("\"completedLevels\":[]"))
+		{
+			var inside = Session.Find<LevelConnectionLine>("Line 1-2");
+			Assert.False(inside.FadeLeft || inside.FadeRight);
+			Assert.True(Session.Find<LevelConnectionLine>("Line 3-6").FadeRight);
+		}
+	}
+
+	[Fact]
 	public void TheWheelZoomsAndTheZoomIsSaved()
 	{
 		using (var session = OpenLevelSelect("\"completedLevels\":[0,1,2]"))

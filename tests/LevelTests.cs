@@ -29,6 +29,19 @@ public class LevelTests
 	}
 
 	[Fact]
+	public void EachLevelKeepsItsOwnDrawing()
+	{
+		using (var session = Play())
+		{
+			session.Run("drag Level 352 360 1024 360", "wait 0.5");
+			session.Start("--start-in", "Level 3").Run("wait 7");
+			Assert.Null(At(1, 2));
+			session.Run("drag Level 352 360 544 360", "wait 0.5");
+			Assert.Matches("\"levelStatesKeys\":\\[\"\\w+\",\"\\w+\"\\]", session.File("profile_1", "progress"));
+		}
+	}
+
+	[Fact]
 	public void DrawingTurnsCornersPassesAWormholeAndStopsAtTheRock()
 	{
 		using (var session = Play())

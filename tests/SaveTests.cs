@@ -124,16 +124,19 @@ public class SaveTests
 	}
 
 	[Theory]
-	[InlineData(true, "Synchronize skipped: cloud save is off")]
-	[InlineData(false, "Synchronize failed: not authenticated")]
-	public void WithCloudSaveOffOrSignedOutNothingIsSynchronised(bool signedIn, string why)
+	[InlineData(true)]
+	[InlineData(false)]
+	public void WithCloudSaveOffOrSignedOutNothingIsSynchronised(bool signedIn)
 	{
 		using (var session = Level0())
 		{
 			Config(session, signedIn ? "false" : "true");
+			Cloud(session, "autosave", "profile_1", State("'id':5,'completedLevels':[1]"));
+			string cloud = File.ReadAllText(CloudPath(session, "autosave"));
 			session.Start(Android.Take(signedIn ? 3 : 2).ToArray()).Run("wait 1", "click Slot 1", "wait 4", "pause", "resume", "wait 1");
-			Assert.True(session.Printed(why));
-			Assert.False(Directory.Exists(session.Data + ".cloud"));
+			Assert.False(session.Printed("GooglePlayGameServices.Open"));
+			Assert.Equal(cloud, File.ReadAllText(CloudPath(session, "autosave")));
+			Assert.Contains("\"completedLevels\":[0]", session.File("profile_1", "progress"));
 		}
 	}
 
