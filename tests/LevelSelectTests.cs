@@ -94,10 +94,11 @@ public class LevelSelectTests
 	[Fact]
 	public void AnUnlockedIconOpensItsLevelAndALockedOneDoesNothing()
 	{
-		using (var session = OpenLevelSelect("\"completedLevels\":[0]"))
+		using (var session = OpenLevelSelect("\"completedLevels\":[0,1]"))
 		{
 			session.Run("click Level 5 Icon", "wait 2");
-			Assert.True(Session.Loaded("Level Select"));
+			Assert.False(session.Printed("No active object"));
+			Assert.False(session.Printed("levelselect_open_level") || Session.Loaded("Level 5"));
 			session.Run("click Level 2 Icon", "wait 3");
 			Assert.True(session.Printed("levelselect_open_level"));
 			Assert.True(Session.Loaded("Level 2"));
