@@ -361,7 +361,7 @@ public class AutoSizeCamera : MonoBehaviour
                 {
                     UpdatePan(touchZero.position);
                 }
-                else if (touchZero.phase == TouchPhase.Ended)
+                else if (touchZero.phase == TouchPhase.Ended || touchZero.phase == TouchPhase.Canceled)
                 {
                     EndPan();
                 }

@@ -9,7 +9,7 @@ public class Beam : MonoBehaviour {
     private Vector3 idealScale;
     private System.Collections.IEnumerator transition;
 
-    private void OnEnable() {
+    private void Awake() {
         idealScale = beam.localScale;
     }
 

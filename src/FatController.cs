@@ -359,6 +359,7 @@ public class FatController : MonoBehaviour
       yield return SceneManager.UnloadSceneAsync(loadedScene);
     }
     loadedScene = scene;
+    TransitionFinished();
   }
 
   IEnumerator LevelSelectToLevelTransition (int index)

@@ -232,9 +232,11 @@ public class GooglePlayGameServices : MonoBehaviour
 	private void OnRead(SavedGameRequestStatus status, byte[] bytes)
 	{
 		Debug.Log("GooglePlayGameServices.OnRead status: " + status);
-		if (config.CloudSave && status == SavedGameRequestStatus.Success)
+		// A saved game that is there but cannot be read fails the read, so Save does not overwrite it.
+		GooglePlayGamesServicesData read = status == SavedGameRequestStatus.Success ? GooglePlayGamesServicesData.FromBytes(bytes) : null;
+		if (config.CloudSave && status == SavedGameRequestStatus.Success && (read != null || bytes.Length == 0))
 		{
-			data.MergeIn(GooglePlayGamesServicesData.FromBytes(bytes));
+			data.MergeIn(read);
 			while (merge.Count != 0)
 			{
 				data.MergeIn(merge.Dequeue());

@@ -4,6 +4,7 @@ using UnityEngine.EventSystems;
 
 public class HoldButton : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
 {
+	[System.Serializable]
 	public class ButtonHeldEvent : UnityEvent { }
 
 	private bool down;

@@ -185,7 +185,10 @@ public class Profiles : UnityEngine.MonoBehaviour
         else
             foreach (Profile profile in state.profiles)
                 if (! profile.fresh)
+                {
                     Open(profile.id);
+                    return;
+                }
     }
 
     public Profile Preview(string id)

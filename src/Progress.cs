@@ -281,7 +281,10 @@ public class Progress : UnityEngine.MonoBehaviour
             yield return new UnityEngine.WaitForSeconds(1f);
 
         if (persistence == null || state == null)
+        {
+            checkAchievements = null;
             yield break;
+        }
 
         for (int p = 0; p < levels.Packs.Count; p++)
             CheckCompletedPackAchievement(p);

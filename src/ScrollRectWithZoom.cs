@@ -86,6 +86,14 @@ public class ScrollRectWithZoom : ScrollRect
 		base.OnDisable();
 		
 		dragging = false;
+		// No end-drag event reaches a disabled component, so the gesture ends here. Deactivating the
+		// object also stops the running wheel or ZoomTo coroutine.
+		mode = ScrollRectWithZoomMode.None;
+		if (!gameObject.activeInHierarchy)
+		{
+			StopTransition();
+			scaleDelta = 1;
+		}
 	}
 	
 	/// <summary>
@@ -118,8 +126,9 @@ public class ScrollRectWithZoom : ScrollRect
 		
 		base.OnInitializePotentialDrag(eventData);
 		
-		// Touching the view cancels a running wheel or ZoomTo animation.
+		// Touching the view cancels a running wheel or ZoomTo animation, and the zoom it had left.
 		StopTransition();
+		scaleDelta = 1;
 	}
 	
 	public override void OnBeginDrag(PointerEventData eventData)
@@ -308,8 +317,8 @@ public class ScrollRectWithZoom : ScrollRect
 	
 	public override void OnScroll(PointerEventData data)
 	{
-		// The wheel does nothing during a pan or pinch.
-		if (mode != ScrollRectWithZoomMode.None) return;
+		// The wheel does nothing during a pan or pinch, nor a scroll with no vertical part.
+		if (mode != ScrollRectWithZoomMode.None || data.scrollDelta.y == 0) return;
 		
 		int sign = (int) Mathf.Sign(data.scrollDelta.y);
 		Vector2 localMousePosition = content.InverseTransformPoint(new Vector2(Input.mousePosition.x, Input.mousePosition.y));
@@ -398,6 +407,7 @@ public class ScrollRectWithZoom : ScrollRect
 	{
 		StopMovement();
 		StopTransition();
+		scaleDelta = 1;
 		
 		finalScale = Mathf.Clamp(finalScale, minimumScale, maximumScale);
 		

@@ -23,6 +23,20 @@ public class CreditsTests
 	}
 
 	[Fact]
+	public void CreditsFromTheTitleScreenEndTheirTransitionSoTheWayBackRuns()
+	{
+		using (var session = new Session().Save("profile_1", "\"completedLevels\":[]").Start().Run("wait 1", "click Slot 1", "wait 4", "click Menu Button", "wait 1", "click Open Progress", "wait 1.5", "click Switch Profile", "wait 2"))
+		{
+			Object.FindObjectOfType<FatController>().ShowCredits();
+			session.Run("wait 2");
+			Assert.True(Session.Loaded("Credits"));
+			session.Run("click Credits Back Button", "wait 3");
+			Assert.True(Session.Loaded("Level Select"));
+			Assert.False(Session.Loaded("Credits"));
+		}
+	}
+
+	[Fact]
 	public void CreditsFromALevelTakeTheTrainOutThroughTheOpenedExitDoorAndBlendTheCameras()
 	{
 		using (var session = new Session().Save("profile_1", "\"completedLevels\":[0]").Start().Run("wait 1", "click Slot 1", "wait 4", "click Level 2 Icon", "wait 8"))

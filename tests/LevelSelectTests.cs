@@ -1,5 +1,6 @@
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 public class LevelSelectTests
@@ -58,9 +59,27 @@ public class LevelSelectTests
 		{
 			var scroll = Object.FindObjectOfType<ScrollRectWithZoom>();
 			float before = scroll.scale;
+			session.Run("scroll 0 640 360", "wait 1");
+			Assert.Equal(before, scroll.scale);
 			session.Run("scroll 3 640 360", "wait 1");
 			Assert.True(scroll.scale > before);
 			Assert.Contains("\"levelSelectScale\":" + scroll.scale.ToString(System.Globalization.CultureInfo.InvariantCulture).Substring(0, 4), session.File("profile_1", "progress"));
+		}
+	}
+
+	[Fact]
+	public void APanCutOffByTheMenuLeavesTheNextDragPanning()
+	{
+		using (var session = OpenLevelSelect("\"completedLevels\":[0,1,2]"))
+		{
+			var scroll = Object.FindObjectOfType<ScrollRectWithZoom>();
+			var press = new PointerEventData(EventSystem.current) { pointerId = -1, button = PointerEventData.InputButton.Left, position = new Vector2(640, 360) };
+			scroll.OnInitializePotentialDrag(press);
+			scroll.OnBeginDrag(press);
+			session.Run("key Cancel", "wait 1", "key Cancel", "wait 1");
+			Vector2 before = scroll.content.anchoredPosition;
+			session.Run("drag Scroll View 640 360 400 360");
+			Assert.NotEqual(before, scroll.content.anchoredPosition);
 		}
 	}
 

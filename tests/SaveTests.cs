@@ -88,6 +88,19 @@ public class SaveTests
 	}
 
 	[Fact]
+	public void ASavedGameThatCannotBeReadIsNotOverwritten()
+	{
+		using (var session = Level0())
+		{
+			Directory.CreateDirectory(session.Data + ".cloud");
+			string cloud = Json("{'gameStatesKeys':['profile_1','profile_1'],'gameStatesValues':[") + State("'id':5,'completedLevels':[1]") + "," + State("'id':5,'completedLevels':[2]") + "]}";
+			File.WriteAllText(CloudPath(session, "autosave"), cloud);
+			session.Start(Android).Run("wait 1", "click Slot 1", "wait 4", "pause", "resume", "wait 1");
+			Assert.Equal(cloud, File.ReadAllText(CloudPath(session, "autosave")));
+		}
+	}
+
+	[Fact]
 	public void OnResumeTheProgressIsMergedAndWrittenBack()
 	{
 		using (var session = Level0().Start(Android).Run("wait 1", "click Slot 1", "wait 4", "pause"))
