@@ -735,7 +735,7 @@ public class AutoSizeCamera : MonoBehaviour
 
         var initialMidpoint = (offset + (Vector2)Input.mousePosition - screenCenter) / scale;
         var midpoint = (Vector2)Input.mousePosition - screenCenter;
-        var positionVelocity = initialMidpoint * scale * scaleDelta - midpoint;
+        var targetOffset = initialMidpoint * scale * scaleDelta - midpoint;
 
         StopMovement();
         ClearScaleTween();
@@ -744,6 +744,6 @@ public class AutoSizeCamera : MonoBehaviour
 
         SetScaleTween(DOTween.To(() => scale, x => scale = x, scale * scaleDelta, scrollDuration).SetEase(Ease.OutCubic));
         SetScaleDeltaTween(DOTween.To(() => scaleDelta, x => scaleDelta = x, 1, scrollDuration).SetEase(Ease.OutCubic));
-        SetOffsetTween(DOTween.To(() => offset, x => offset = x, positionVelocity + GetOverlap(positionVelocity - offset, scaleDelta), scrollDuration).SetEase(Ease.OutCubic));
+        SetOffsetTween(DOTween.To(() => offset, x => offset = x, targetOffset + GetOverlap(targetOffset - offset, scaleDelta), scrollDuration).SetEase(Ease.OutCubic));
     }
 }

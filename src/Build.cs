@@ -569,10 +569,10 @@ public class Build : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHan
                 else if (diff.y == 0)
                     v.z = position.z;
 
-                Vector2 dpi = LevelToScreen(position) - LevelToScreen(v);
-                float mm = dpi.magnitude / Screen.dpi;
+                Vector2 screenOffset = LevelToScreen(position) - LevelToScreen(v);
+                float inches = screenOffset.magnitude / Screen.dpi;
 
-                if (mm >= 0.3f)
+                if (inches >= 0.3f)
                     continue;
 
                 best = distance;
@@ -921,16 +921,16 @@ public class Build : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHan
         lastDragDirection = direction;
         Vector2i old = activeTrack;
         activeTrack += direction;
-        Wormhole wormhole2 = level.GetPieceAt<Wormhole>(activeTrack);
-        if (wormhole2 != null)
+        Wormhole enteredWormhole = level.GetPieceAt<Wormhole>(activeTrack);
+        if (enteredWormhole != null)
         {
-            activeTrack = wormhole2.Twin.position + direction;
-            if (!GetTrack(activeTrack) && wormhole2.position == touchStarted)
-                activeTrack = wormhole2.position;
+            activeTrack = enteredWormhole.Twin.position + direction;
+            if (!GetTrack(activeTrack) && enteredWormhole.position == touchStarted)
+                activeTrack = enteredWormhole.position;
 
             if (activeTrack != Vector2i.FromVector3(thisFrameMouseWorldPosition))
             {
-                if (activeTrack == wormhole2.position)
+                if (activeTrack == enteredWormhole.position)
                 {
                     mode = BuildMode.None;
                 }
@@ -944,7 +944,7 @@ public class Build : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHan
             }
             else
             {
-                if (activeTrack == wormhole2.position)
+                if (activeTrack == enteredWormhole.position)
                 {
                     mode = BuildMode.RemovingFromMiddle;
                 }

@@ -273,7 +273,7 @@ public class LevelSelect : MonoBehaviour {
 			}
 
 			if (line.from.index == justCompleted) {
-				bool applyUnlockAnimation = progress.UnlockAllLevels;
+				bool skipUnlockAnimation = progress.UnlockAllLevels;
 				if ((justCompletedType == DoorExitType.Secondary) != (line.to.prerequisites == LevelUnlockPrerequisiteLogicGate.Secondary)) {
 					continue;
 				}
@@ -284,12 +284,12 @@ public class LevelSelect : MonoBehaviour {
 						}
 
 						if (innerLine.from.state == LevelIconState.Completed && innerLine.to == line.to) {
-							applyUnlockAnimation = true;
+							skipUnlockAnimation = true;
 							break;
 						}
 					}
 				}
-				if (!applyUnlockAnimation && IsUnlocked(line.to)) {
+				if (!skipUnlockAnimation && IsUnlocked(line.to)) {
 					StartCoroutine(Scale(line.transform, new Vector3(0.0f, 1.0f, 1.0f), Vector3.one, lineAnimationDuration, lineAnimationDelay, Ease.InCubic));
 					if (toMetadata.pack == fromMetadata.pack) {
 						line.to.state = LevelIconState.Locked;

@@ -11,7 +11,7 @@ public class RandomIdle : MonoBehaviour
 
     float delay;
 
-    float delay2;
+    float idleDelay;
 
     float randomIdle;
 
@@ -58,9 +58,9 @@ public class RandomIdle : MonoBehaviour
 
             //Triggers idles abotu avery 3-15 seconds. 
 
-            delay2 = Random.Range(3f, 15f);
+            idleDelay = Random.Range(3f, 15f);
 
-            yield return new WaitForSeconds(delay2);
+            yield return new WaitForSeconds(idleDelay);
 
             // The integer overload of Range excludes 4, giving 0 to 3. Three values in four pick
             // idle02, and only 0 picks idle03.
