@@ -226,7 +226,7 @@ public class GameState : ISerializationCallbackReceiver
 		
 		// Stages only advance, because the later enum position wins. Example: local TwoMonoliths
 		// against reference CompletedTwoMonoliths yields CompletedTwoMonoliths.
-		finalLevelStage = (int) finalLevelStage <= (int) reference.finalLevelStage ? reference.finalLevelStage : finalLevelStage;
+		finalLevelStage = finalLevelStage <= reference.finalLevelStage ? reference.finalLevelStage : finalLevelStage;
 		
 		MergeLists(merged, reference.merged);
 		MergeLists(ignored, reference.ignored);

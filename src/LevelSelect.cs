@@ -488,7 +488,7 @@ public class LevelSelect : MonoBehaviour {
 			if (icon.index >= 0 && icon.index < levels.Metadata.Count && icon.isActiveAndEnabled) {
 				var metadata = levels.Metadata[icon.index];
 				if (metadata.pack == pack) {
-					RectTransform rectTransform = (RectTransform)icon.GetComponent<RectTransform>();
+					RectTransform rectTransform = icon.GetComponent<RectTransform>();
 					Rect rect = rectTransform.rect;
 					Vector2 position = rectTransform.localPosition;
 					Vector2 scale = rectTransform.localScale;
@@ -877,12 +877,10 @@ public class LevelSelect : MonoBehaviour {
 			yield return null;
 		}
 
-		float opaque = 1.0f;
-		ui.menuButtons.alpha = opaque;
-		ui.menu.alpha = opaque;
-		bool active = true;
-		ui.menuButtons.interactable = active;
-		ui.menu.interactable = active;
+		ui.menuButtons.alpha = 1.0f;
+		ui.menu.alpha = 1.0f;
+		ui.menuButtons.interactable = true;
+		ui.menu.interactable = true;
 		EventSystem.current.SetSelectedGameObject(ui.closeMenu.gameObject);
 		EventSystem.current.SetSelectedGameObject(null);
 	}
@@ -926,9 +924,8 @@ public class LevelSelect : MonoBehaviour {
 
 		ui.menu.gameObject.SetActive(false);
 		ui.menuButtons.gameObject.SetActive(false);
-		float opaque = 1.0f;
-		group.alpha = opaque;
-		ui.buttons.alpha = opaque;
+		group.alpha = 1.0f;
+		ui.buttons.alpha = 1.0f;
 		SetInteractable(true);
 		EventSystem.current.SetSelectedGameObject(ui.openMenu.gameObject);
 		EventSystem.current.SetSelectedGameObject(null);

@@ -704,7 +704,7 @@ public class OptionsMenu : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
             config.WindowHeight = Screen.height;
             config.Save();
             Resolution resolution = Screen.currentResolution;
-            Screen.SetResolution(resolution.width, Screen.currentResolution.height, true);
+            Screen.SetResolution(resolution.width, resolution.height, true);
         } else {
             if (config.WindowWidth <= 0 || config.WindowHeight <= 0) {
                 Screen.fullScreen = false;

@@ -92,7 +92,7 @@ public class Track : Piece
 
     private Vector3 GetPositionAlongCurved(float t)
     {
-        float angle = (0.5f - t) * 3.1415927f / 2.0f;
+        float angle = (0.5f - t) * Mathf.PI / 2.0f;
         return new Vector3(0.5f - Mathf.Cos(angle) * 0.5f, 0.0f, 0.5f - Mathf.Sin(angle) * 0.5f);
     }
 
